@@ -153,7 +153,7 @@ namespace SmartCardInfo {
                         return false; 
                     });
 
-                    if (scInfos == null)
+                    if ((scInfos == null) || (scInfos.Count == 0))
                     {
                         throw new HSUtils.CommonException("Failed to find any Smart Card information with Unique ID of " + uid, HSUtils.CommonReturnCode.NOTFOUND);
                     }
@@ -917,7 +917,7 @@ namespace SmartCardInfo {
             {
                 throw new HSUtils.CommonException("Available Key Container Count is greater than Maximum Key Container Count", HSUtils.CommonReturnCode.INVALIDDATA);
             }
-            if (tKeySizes == KeySizes.KEYSIZES_UNDEFINED)
+            if (tKeySizes == KeySizes.Unknown)
             {
                 throw new HSUtils.CommonException("Key Size not defined or unsupported", HSUtils.CommonReturnCode.ARGUMENTINVALID);
             }

@@ -50,7 +50,7 @@ namespace SmartCardInfo
         /// <exception cref="Exception"></exception>
         public SmartCardRegistry(SCardInfoRegistry scInfoReg, 
             SmartCardDLLEntryRegistry scDLLReg, 
-            SCardInterfaceProviderType defaultPreferredType = SCardInterfaceProviderType.PCSC)
+            SCardInterfaceProviderType defaultPreferredType = SCardInterfaceProviderType.Middleware)
         {
             if (scInfoReg == null)
             {
