@@ -79,18 +79,11 @@ namespace SmartCardInfoExample
 
         private static SmartCardDLLContainerEntry MakeContainer(string uniqueName, params SmartCardDLLEntry[] entries)
         {
-            SmartCardDLLContainerEntry container = new SmartCardDLLContainerEntry
+            return new SmartCardDLLContainerEntry
             {
                 UniqueName = uniqueName,
                 SmartCardDLLEntries = new List<SmartCardDLLEntry>(entries)
             };
-
-            foreach (SmartCardDLLEntry entry in entries)
-            {
-                entry.ParentContainer = container;
-            }
-
-            return container;
         }
     }
 }

@@ -89,7 +89,6 @@ namespace SmartCardInfo.Tests
             {
                 container.SmartCardDLLEntries.Add(new SmartCardDLLEntry
                 {
-                    ParentContainer = container,
                     ProviderType = type,
                     UniqueID = uniqueName + "/" + type,
                     DLLPath = uniqueName + "." + type + ".dll",
