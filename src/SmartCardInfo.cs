@@ -589,7 +589,7 @@ namespace SmartCardInfo {
                     tmpStr = System.Text.RegularExpressions.Regex.Replace(ATRstr.ToUpper(), "[^A-F0-9]", "");
 
                     scInfo = Find(s => { 
-                        if (s.CardInterfaces.Interfaces.Find(i => { if (System.Text.RegularExpressions.Regex.Replace(i?.ATRString?.ToUpper(), "[^A-F0-9]", "") == tmpStr) { return true; } return false; }) != null) { return true; }
+                        if (s.CardInterfaces.Interfaces.Find(i => { if ((i?.ATRString != null) && (System.Text.RegularExpressions.Regex.Replace(i.ATRString.ToUpper(), "[^A-F0-9]", "") == tmpStr)) { return true; } return false; }) != null) { return true; }
                         return false; 
                     });
 

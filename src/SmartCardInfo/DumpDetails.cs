@@ -218,7 +218,7 @@ namespace SmartCardInfo
 
                         if (DLLEntry.Settings != null && DLLEntry.Settings.Count > 0)
                         {
-                            writeMessage += "    Settings:                " + DLLEntry.DLLPath + "\n";
+                            writeMessage += "    Settings:\n";
 
                             foreach (var dllSetting in DLLEntry.Settings)
                             {

@@ -171,6 +171,13 @@ namespace SmartCardInfo
 
                     //Get proper DLL Container Entry.
                     scEntry = _dllContainers[selectedAssociation.AssociationID]?[selectedAssociation.ProviderType];
+
+                    if (scEntry == null)
+                    {
+                        throw new CommonException("Failed to find a Smart Card DLL Entry for Association ID: " +
+                            selectedAssociation.AssociationID + " " +
+                            String.Format("Provider Type: {0}", selectedAssociation.ProviderType), CommonReturnCode.NOT_FOUND);
+                    }
                 }
                 catch (Exception ex)
                 {

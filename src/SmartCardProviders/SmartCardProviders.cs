@@ -23,6 +23,6 @@ namespace SmartCardAccessProviders
         CIVAPI = 0x10,
 
         [StringValue("ALL SUPPORTED PROCESSORS")]
-        ALLSupportedProcessors = 0x15
+        ALLSupportedProcessors = 0x1F
     }
 }

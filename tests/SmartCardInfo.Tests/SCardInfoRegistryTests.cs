@@ -31,6 +31,8 @@ namespace SmartCardInfo.Tests
             Assert.Equal(CommonReturnCode.OK, _cards.GetSmartCardInfoByCardSeries(310u, out found));
             Assert.Same(_cards[2], found.Single());
 
+            // An interface left empty in an earlier card does not stop the search.
+            _cards[0].CardInterfaces.Interfaces.Insert(0, null);
             Assert.Equal(CommonReturnCode.OK, _cards.GetSmartCardInfoByATR("3b8a8001-0031c173c840 00009000 90", out info));
             Assert.Same(_cards[1], info);
             Assert.Equal(CommonReturnCode.OK, _cards.GetSmartCardInfoByATR(Fixtures.Bytes(Fixtures.ContosoAtr), out info));

@@ -30,7 +30,7 @@ namespace SmartCardInfo.Tests
             Assert.Equal("ACME.Config/Middleware", entry.UniqueID);
 
             Assert.Equal(CommonReturnCode.OK, _piv.FindAllDLLAssociationsByProviderType(SCardInterfaceProviderType.ALLSupportedProcessors, out List<IDllAssociation> assocs));
-            Assert.Equal(new[] { "ACME.Config/Middleware", "ACME.Alt/Middleware", "ACME.Config/PKCS11CSPProcessor" },
+            Assert.Equal(new[] { "ACME.Config/Middleware", "ACME.Alt/Middleware", "ACME.Config/PKCS11CSPProcessor", "ACME.Config/PKCS11" },
                 assocs.Select(a => a.AssociationID + "/" + a.ProviderType));
 
             List<IDllAssociation> offered = null;
@@ -57,6 +57,8 @@ namespace SmartCardInfo.Tests
             // Contoso's PKCS#11 association names a container that has no PKCS#11 entry.
             Assert.Equal(CommonReturnCode.OK, Fixtures.Registry().GetSmartCardInfoAssociationByUniqueID("CONTOSO-310", false, out SmartCardInfoAssociation contoso));
             Assert.Equal(CommonReturnCode.NOT_FOUND, contoso.GetSmartCardDLLEntry(SCardInterfaceProviderType.PKCS11, out entry));
+            Assert.Null(entry);
+            Assert.Equal(CommonReturnCode.NOT_FOUND, contoso.GetPreferredSmartCardDLLEntry(SCardInterfaceProviderType.PKCS11, out entry));
             Assert.Null(entry);
         }
 

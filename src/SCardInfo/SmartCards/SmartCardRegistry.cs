@@ -1133,46 +1133,49 @@ namespace SmartCardInfo
             outSCardInfo = null;
             outDllEntry = null;
 
-            try
+            lock (_guard)
             {
-                if (string.IsNullOrEmpty(ATRstr))
+                try
                 {
-                    throw new CommonException("ATR string argument is invalid", CommonReturnCode.INVALID_ARG);
-                }
+                    if (string.IsNullOrEmpty(ATRstr))
+                    {
+                        throw new CommonException("ATR string argument is invalid", CommonReturnCode.INVALID_ARG);
+                    }
 
-                ret = GetSmartCardInfoAssociationByATR(ATRstr, out outInfoAssoc);
-                if (ret != CommonReturnCode.SUCCESS)
-                {
-                    throw new CommonException($"GetSmartCardInfossociationByATR failed", ret);
-                }
+                    ret = GetSmartCardInfoAssociationByATR(ATRstr, out outInfoAssoc);
+                    if (ret != CommonReturnCode.SUCCESS)
+                    {
+                        throw new CommonException($"GetSmartCardInfossociationByATR failed", ret);
+                    }
 
-                ret = outInfoAssoc.GetSmartCardDLLEntry(type, out smartCardDLLEntry);
-                if (ret != CommonReturnCode.SUCCESS)
-                {
-                    throw new CommonException($"GetSmartCardDLLEntry failed", ret);
-                }
+                    ret = outInfoAssoc.GetSmartCardDLLEntry(type, out smartCardDLLEntry);
+                    if (ret != CommonReturnCode.SUCCESS)
+                    {
+                        throw new CommonException($"GetSmartCardDLLEntry failed", ret);
+                    }
 
-                outSCardInfo = outInfoAssoc.SmartCardInformation;
-                outDllEntry = smartCardDLLEntry;
-            }
-            catch (Exception ex)
-            {
-                string excepStr = null;
-                outDllEntry = null;
-                outSCardInfo = null;
-                if (ex.GetType() == typeof(CommonException))
-                {
-                    ret = ((CommonException)ex).returnCode;
-                    excepStr = $"Common Exception Occurred: {ex.Message}";
+                    outSCardInfo = outInfoAssoc.SmartCardInformation;
+                    outDllEntry = smartCardDLLEntry;
                 }
-                else
+                catch (Exception ex)
                 {
-                    ret = CommonReturnCode.FAIL;
-                    excepStr = $"Exception Occurred: {ex.Message}";
+                    string excepStr = null;
+                    outDllEntry = null;
+                    outSCardInfo = null;
+                    if (ex.GetType() == typeof(CommonException))
+                    {
+                        ret = ((CommonException)ex).returnCode;
+                        excepStr = $"Common Exception Occurred: {ex.Message}";
+                    }
+                    else
+                    {
+                        ret = CommonReturnCode.FAIL;
+                        excepStr = $"Exception Occurred: {ex.Message}";
+                    }
+                    NLog.ILogger logger = NLog.LogManager.GetCurrentClassLogger();
+                    logger?.Error($"{excepStr}");
                 }
-                NLog.ILogger logger = NLog.LogManager.GetCurrentClassLogger();
-                logger?.Error($"{excepStr}");
-            }
+            } //lock (_guard)
             return ret;
         }
 
@@ -1185,38 +1188,41 @@ namespace SmartCardInfo
         public CommonReturnCode SetSmartCardPreferredInterfaceProviderByATR(string ATRstr, SCardInterfaceProviderType preferredProviderType)
         {
             CommonReturnCode ret = CommonReturnCode.SUCCESS;
-            try
+            lock (_guard)
             {
-                if (string.IsNullOrEmpty(ATRstr))
+                try
                 {
-                    throw new CommonException("ATR string argument is invalid", CommonReturnCode.INVALID_ARG);
+                    if (string.IsNullOrEmpty(ATRstr))
+                    {
+                        throw new CommonException("ATR string argument is invalid", CommonReturnCode.INVALID_ARG);
+                    }
+                    if (_scInfoReg == null)
+                    {
+                        throw new CommonException("Smart Card registry is not initialized", CommonReturnCode.NOT_INITIALIZED);
+                    }
+                    ret = _scInfoReg.SetSmartCardInfoPreferredInterfaceProviderByATR(ATRstr, preferredProviderType);
+                    if (ret != CommonReturnCode.SUCCESS)
+                    {
+                        throw new CommonException($"SetSmartCardInfoPreferredInterfaceProviderByATR failed", ret);
+                    }
                 }
-                if (_scInfoReg == null)
+                catch (Exception ex)
                 {
-                    throw new CommonException("Smart Card registry is not initialized", CommonReturnCode.NOT_INITIALIZED);
+                    string excepStr = null;
+                    if (ex.GetType() == typeof(CommonException))
+                    {
+                        ret = ((CommonException)ex).returnCode;
+                        excepStr = $"Common Exception Occurred: {ex.Message}";
+                    }
+                    else
+                    {
+                        ret = CommonReturnCode.FAIL;
+                        excepStr = $"Exception Occurred: {ex.Message}";
+                    }
+                    NLog.ILogger logger = NLog.LogManager.GetCurrentClassLogger();
+                    logger?.Error($"{excepStr}");
                 }
-                ret = _scInfoReg.SetSmartCardInfoPreferredInterfaceProviderByATR(ATRstr, preferredProviderType);
-                if (ret != CommonReturnCode.SUCCESS)
-                {
-                    throw new CommonException($"SetSmartCardInfoPreferredInterfaceProviderByATR failed", ret);
-                }
-            }
-            catch (Exception ex)
-            {
-                string excepStr = null;
-                if (ex.GetType() == typeof(CommonException))
-                {
-                    ret = ((CommonException)ex).returnCode;
-                    excepStr = $"Common Exception Occurred: {ex.Message}";
-                }
-                else
-                {
-                    ret = CommonReturnCode.FAIL;
-                    excepStr = $"Exception Occurred: {ex.Message}";
-                }
-                NLog.ILogger logger = NLog.LogManager.GetCurrentClassLogger();
-                logger?.Error($"{excepStr}");
-            }
+            } //lock (_guard)
             return ret;
         }
 
@@ -1905,7 +1911,7 @@ namespace SmartCardInfo
                     ret = _scInfoReg.GetSmartCardInfoEntriesByUniqueID(uniqueID, caseInsensitive, partialMatch, out scinfolist);
                     if(ret != CommonReturnCode.SUCCESS)
                     {
-                        throw new CommonException($"Unique ID string is invalid", CommonReturnCode.INVALID_ARG);
+                        throw new CommonException($"GetSmartCardInfoEntriesByUniqueID failed", ret);
                     }
                     foreach(SCardInfo scinfo in scinfolist)
                     {
@@ -2005,7 +2011,7 @@ namespace SmartCardInfo
                         } //scinfolist loop
 
                         //Now find the common interface provider type among the list of Smart Card Information class objects.
-                        if (tmpProviderTypes.Count > 0)
+                        if (tmpProviderTypes?.Count > 0)
                         {
                             for (int atrIdx = 0; atrIdx < tmpProviderTypes[0].Value.Count; atrIdx++)
                             {
