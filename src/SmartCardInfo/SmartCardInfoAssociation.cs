@@ -22,7 +22,7 @@ namespace SmartCardInfo
         private onFilterToOneAssociation _onFilterToOneAssociation = null;
 
         public SmartCardInfoAssociation(SCardInfo info, 
-            System.Collections.Generic.List<SmartCardDLLContainerEntry> dllContainers)
+            List<SmartCardDLLContainerEntry> dllContainers)
         {
             if (info == null)
             {
