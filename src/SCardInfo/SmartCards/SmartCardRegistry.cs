@@ -2013,7 +2013,7 @@ namespace SmartCardInfo
                         //Now find the common interface provider type among the list of Smart Card Information class objects.
                         if (tmpProviderTypes?.Count > 0)
                         {
-                            for (int atrIdx = 0; atrIdx < tmpProviderTypes[0].Value.Count; atrIdx++)
+                            for (int typeIdx = 0; typeIdx < tmpProviderTypes[0].Value.Count; typeIdx++)
                             {
                                 int Cnt = 1;
                                 SCardInterfaceProviderType type = SCardInterfaceProviderType.UNKNOWN;
@@ -2021,7 +2021,7 @@ namespace SmartCardInfo
                                 {
                                     for (int atrKVPairIdx = 1; atrKVPairIdx < tmpProviderTypes.Count; atrKVPairIdx++)
                                     {
-                                        type = tmpProviderTypes[atrKVPairIdx].Value.Find(X => X == tmpProviderTypes[0].Value[atrIdx]);
+                                        type = tmpProviderTypes[atrKVPairIdx].Value.Find(X => X == tmpProviderTypes[0].Value[typeIdx]);
                                         if (type != SCardInterfaceProviderType.UNKNOWN)
                                         {
                                             Cnt++;
@@ -2030,7 +2030,7 @@ namespace SmartCardInfo
                                 }
                                 else
                                 {
-                                    type = tmpProviderTypes[0].Value[atrIdx];
+                                    type = tmpProviderTypes[0].Value[typeIdx];
                                 }
 
                                 if (Cnt == tmpProviderTypes.Count)
